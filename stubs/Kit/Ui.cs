@@ -17,7 +17,7 @@ namespace LanmeLio.Kit
         private static StringFormat Format(bool wrap)
         {
             var f = new StringFormat(StringFormat.GenericTypographic);
-            f.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
+            f.FormatFlags = (f.FormatFlags | StringFormatFlags.MeasureTrailingSpaces) & ~StringFormatFlags.NoClip;
             if (!wrap) { f.FormatFlags |= StringFormatFlags.NoWrap; f.Trimming = StringTrimming.EllipsisCharacter; }
             else f.Trimming = StringTrimming.Word;
             return f;
@@ -57,6 +57,19 @@ namespace LanmeLio.Kit
         public static void TextFit(Graphics g, string text, Font font, Color color, int x, int y, int width)
         {
             if (string.IsNullOrEmpty(text) || width <= 0) return;
+            // Cut here rather than by StringTrimming, which not every GDI+ honours.
+            if (Measure(text, font).Width > width)
+            {
+                string whole = text;
+                Func<int, string> cut = n => whole.Substring(0, n).TrimEnd() + "…";
+                int lo = 0, hi = whole.Length - 1;
+                while (lo < hi)
+                {
+                    int mid = (lo + hi + 1) / 2;
+                    if (Measure(cut(mid), font).Width <= width) lo = mid; else hi = mid - 1;
+                }
+                text = cut(lo);
+            }
             Prepare(g);
             using (var b = new SolidBrush(color))
             using (var f = Format(false))
