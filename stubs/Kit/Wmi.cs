@@ -9,7 +9,7 @@
 //   </Wmi>
 // one element per instance, named by its class, with its properties as attributes; an array such
 // as ChassisTypes is its numbers separated by spaces. Where STUB_HOST is unset or the file is
-// missing or unreadable, every query has no rows, as where WMI fails.
+// missing or unreadable, every query has no rows; a damaged file throws, as a broken WMI does.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -98,7 +98,7 @@ namespace LanmeLio.Kit
             }
             catch (IOException) { return Enumerable.Empty<XElement>(); }
             catch (UnauthorizedAccessException) { return Enumerable.Empty<XElement>(); }
-            catch (XmlException) { return Enumerable.Empty<XElement>(); }
+            catch (XmlException e) { throw new InvalidOperationException("WMI is not working: " + e.Message, e); }
         }
     }
 }
