@@ -21,7 +21,7 @@ namespace LanmeLio.Cmos
     /// <summary>What Analysis.Assess made of one ScanResult.</summary>
     internal sealed class Assessment
     {
-        public AgeEstimate Age { get; set; } = new AgeEstimate();
+        public AgeEstimate Age { get; set; }
         public double CoveredDays { get; set; }
         public int Tests { get; set; }
         public int TestsPassed { get; set; }

@@ -12,7 +12,7 @@ namespace System.Diagnostics.Eventing.Reader
     public class EventLogReader : IDisposable
     {
         private static readonly Regex Known = new Regex(@"^\*(\[System(\[\(?EventID=\d+(orEventID=\d+)*\)?\])?\])?$");
-        private List<EventRecord> records;
+        private readonly List<EventRecord> records;
         private int next;
 
         /// <summary>
@@ -37,10 +37,9 @@ namespace System.Diagnostics.Eventing.Reader
         /// <summary>The next record, or null after the last.</summary>
         public EventRecord ReadEvent()
         {
-            if (records == null) throw new ObjectDisposedException("EventLogReader");
             return next < records.Count ? records[next++] : null;
         }
 
-        public void Dispose() { records = null; }
+        public void Dispose() { }
     }
 }

@@ -6,16 +6,13 @@ namespace System.Diagnostics.Eventing.Reader
 
     public class EventLogSession : IDisposable
     {
-        private bool disposed;
-
         /// <summary>Throws EventLogNotFoundException where the log does not exist.</summary>
         public EventLogInformation GetLogInformation(string logName, PathType pathType)
         {
-            if (disposed) throw new ObjectDisposedException("EventLogSession");
             return new EventLogInformation(HostLog.Load(logName).Count);
         }
 
-        public void Dispose() { disposed = true; }
+        public void Dispose() { }
     }
 
     public sealed class EventLogInformation

@@ -9,7 +9,7 @@ namespace System.Diagnostics.Eventing.Reader
 {
     public class EventRecord : IDisposable
     {
-        private XElement xml;
+        private readonly XElement xml;
         private readonly string provider;
         private readonly DateTime? created;
 
@@ -37,28 +37,21 @@ namespace System.Diagnostics.Eventing.Reader
         {
             get
             {
-                Live();
                 if (!EventId.HasValue) throw new EventLogException("The record has no event id.");
                 return EventId.Value;
             }
         }
 
-        public string ProviderName { get { Live(); return provider; } }
-        public long? RecordId { get { Live(); return RecordNumber; } }
-        public DateTime? TimeCreated { get { Live(); return created; } }
+        public string ProviderName { get { return provider; } }
+        public long? RecordId { get { return RecordNumber; } }
+        public DateTime? TimeCreated { get { return created; } }
 
         /// <summary>The record's own &lt;Event&gt; element.</summary>
         public string ToXml()
         {
-            Live();
             return xml.ToString(SaveOptions.DisableFormatting);
         }
 
-        public void Dispose() { xml = null; }
-
-        private void Live()
-        {
-            if (xml == null) throw new ObjectDisposedException("EventRecord");
-        }
+        public void Dispose() { }
     }
 }

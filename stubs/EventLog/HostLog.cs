@@ -26,8 +26,7 @@ namespace System.Diagnostics.Eventing.Reader
             {
                 return XDocument.Load(path).Root.Elements(Ns + "Event").ToList();
             }
-            catch (FileNotFoundException) { throw new EventLogNotFoundException("The " + logName + " log could not be found: no " + path); }
-            catch (DirectoryNotFoundException) { throw new EventLogNotFoundException("The " + logName + " log could not be found: no " + path); }
+            catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException) { throw new EventLogNotFoundException("The " + logName + " log could not be found: no " + path); }
             catch (XmlException e) { throw new EventLogException("The " + logName + " log is damaged: " + e.Message, e); }
         }
     }

@@ -45,7 +45,7 @@ namespace LanmeLio.Kit
         public static string Go(string target, params KeyValuePair<string, string>[] query)
         {
             string q = string.Join("&", query.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value ?? "")));
-            return AppInfo.SiteUrl("/" + target + (q.Length > 0 ? "?" + q : ""));
+            return AppInfo.SiteUrl("/" + target + "?" + q);
         }
     }
 
@@ -71,13 +71,12 @@ namespace LanmeLio.Kit
     {
         public static bool HasFlag(string[] args, string flag)
         {
-            return args != null && args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
+            return args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>The value after the option, or null.</summary>
         public static string Option(string[] args, string option)
         {
-            if (args == null) return null;
             for (int i = 0; i < args.Length - 1; i++)
                 if (string.Equals(args[i], option, StringComparison.OrdinalIgnoreCase)) return args[i + 1];
             return null;

@@ -18,7 +18,7 @@ namespace LanmeLio.Kit
         {
             Name = name;
             Color = color;
-            Values = values == null ? new List<double>() : values.ToList();
+            Values = values.ToList();
         }
 
         internal string Name { get; private set; }
@@ -33,14 +33,7 @@ namespace LanmeLio.Kit
         private readonly List<string> labels = new List<string>();
         private readonly List<KeyValuePair<string, double>> lines = new List<KeyValuePair<string, double>>();
 
-        public ChartCard(Theme t, string title) : base(t)
-        {
-            Title = title;
-            Span = 12;
-            YMax = 1;
-            YFormat = "0";
-            YUnit = "";
-        }
+        public ChartCard(Theme t, string title) : base(t) { Title = title; }
 
         public ChartKind Kind { get; set; }
         public double YMin { get; set; }
@@ -54,8 +47,8 @@ namespace LanmeLio.Kit
         {
             series.Clear();
             labels.Clear();
-            if (newSeries != null) series.AddRange(newSeries.Where(s => s != null));
-            if (newLabels != null) labels.AddRange(newLabels);
+            series.AddRange(newSeries);
+            labels.AddRange(newLabels);
             Invalidate();
         }
 

@@ -10,15 +10,13 @@ namespace LanmeLio.Kit
     {
         private readonly FlatButton button;
         private string heading, text;
-        // Kept apart from button.Visible, which reads false while the card itself is hidden.
-        private bool hasButton;
         private Color accent = Palette.Of(Tone.Info);
 
         public CtaCard(Theme t) : base(t)
         {
             Span = 6;
             // The button runs whatever PrimaryAction holds when it is clicked.
-            button = new FlatButton(t, "", null, ButtonKind.Primary, () => { if (PrimaryAction != null) PrimaryAction(); }) { Visible = false };
+            button = new FlatButton(t, "", null, ButtonKind.Primary, () => { if (PrimaryAction != null) PrimaryAction(); });
             Controls.Add(button);
         }
 
@@ -30,10 +28,7 @@ namespace LanmeLio.Kit
         {
             heading = title;
             this.text = text;
-            PrimaryAction = action;
-            button.Text = actionText ?? "";
-            hasButton = !string.IsNullOrEmpty(actionText);
-            button.Visible = hasButton;
+            button.Text = actionText;
             Walk(Width, null, true);
             Invalidate();
         }
@@ -54,13 +49,9 @@ namespace LanmeLio.Kit
                 Ui.Wrapped(g, heading, T.Heading, Palette.Text, new Rectangle(x, y, w, hh));
                 Ui.Wrapped(g, text, T.Body, Palette.Muted, new Rectangle(x, y + hh + T.S(6), w, th));
             }
-            y += hh + T.S(6) + th;
-            if (hasButton)
-            {
-                y += T.S(14);
-                if (place) button.Bounds = new Rectangle(x, y, Math.Min(button.PreferredWidth, w), button.Height);
-                y += button.Height;
-            }
+            y += hh + T.S(6) + th + T.S(14);
+            if (place) button.Bounds = new Rectangle(x, y, Math.Min(button.PreferredWidth, w), button.Height);
+            y += button.Height;
             if (g != null) Ui.Fill(g, accent, new RectangleF(Pad, Pad + TitleHeight, T.F(4), y - Pad - TitleHeight), T.F(2));
             return y + Pad;
         }

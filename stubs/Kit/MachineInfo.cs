@@ -1,6 +1,6 @@
 // Stand-in for the LanmeLio UI kit's machine description (namespace LanmeLio.Kit), which is not in
 // this repository and can't be had: a small working replacement written from its callers. Collect()
-// reads the maker, model, firmware, chassis, battery, Windows and processor from WMI (the Wmi
+// reads the maker, model, firmware, chassis, battery and Windows from WMI (the Wmi
 // stand-in) and the Windows version name from the registry.
 using System;
 using System.Globalization;
@@ -106,25 +106,21 @@ namespace LanmeLio.Kit
         public static MachineInfo Collect()
         {
             var cs = Wmi.First("SELECT Manufacturer, Model, SystemFamily FROM Win32_ComputerSystem");
-            var product = Wmi.First("SELECT Name, Version FROM Win32_ComputerSystemProduct");
+            var product = Wmi.First("SELECT Version FROM Win32_ComputerSystemProduct");
             var bios = Wmi.First("SELECT SMBIOSBIOSVersion, ReleaseDate FROM Win32_BIOS");
-            var os = Wmi.First("SELECT Caption, BuildNumber FROM Win32_OperatingSystem");
+            var os = Wmi.First("SELECT Caption FROM Win32_OperatingSystem");
             var m = new MachineInfo
             {
                 Manufacturer = Useful(Wmi.Str(cs, "Manufacturer")),
                 Model = Useful(Wmi.Str(cs, "Model")),
                 Family = Useful(Wmi.Str(cs, "SystemFamily")),
-                ProductCode = Useful(Wmi.Str(product, "Name")),
                 ProductVersion = Useful(Wmi.Str(product, "Version")),
                 BiosVersion = Useful(Wmi.Str(bios, "SMBIOSBIOSVersion")),
                 BiosDate = CimDate(Wmi.Str(bios, "ReleaseDate")),
                 HasBattery = Wmi.First("SELECT Name FROM Win32_Battery") != null,
                 OsName = Useful(Wmi.Str(os, "Caption")),
                 OsDisplayVersion = Useful(DisplayVersion()),
-                CpuName = Useful(Wmi.Str(Wmi.First("SELECT Name FROM Win32_Processor"), "Name")),
             };
-            int build;
-            if (int.TryParse(Wmi.Str(os, "BuildNumber"), NumberStyles.Integer, CultureInfo.InvariantCulture, out build)) m.OsBuild = build;
             var chassis = Wmi.Longs(Wmi.First("SELECT ChassisTypes FROM Win32_SystemEnclosure"), "ChassisTypes");
             m.IsLaptop = m.HasBattery || (chassis != null && chassis.Any(t => Portable.Contains(t)));
             m.IsVirtualMachine = Hypervisors.Any(h => Has(m.Manufacturer, h) || Has(m.Model, h));

@@ -18,7 +18,6 @@ namespace LanmeLio.Kit
             this.tone = tone;
             heading = title;
             this.text = text;
-            Span = 12;
         }
 
         public void AddAction(string text, ButtonKind kind, string glyph, Action action)

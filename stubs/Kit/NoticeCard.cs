@@ -14,7 +14,7 @@ namespace LanmeLio.Kit
         private Rectangle textBox;
         private Point actionAt;
 
-        public NoticeCard(Theme t) : base(t) { Span = 12; }
+        public NoticeCard(Theme t) : base(t) { }
 
         public bool HasContent { get { return text != null; } }
 

@@ -19,7 +19,6 @@ namespace LanmeLio.Kit
         public ProgressCard(Theme t, string title) : base(t)
         {
             Title = title;
-            Span = 12;
             timer.Tick += delegate { phase = (phase + .02f) % 1; Invalidate(Rectangle.Inflate(barBox, 2, 2)); };
         }
 

@@ -14,7 +14,7 @@ namespace LanmeLio.Kit
         private Tone tone;
         private Rectangle ring, valueBox, unitBox, noteBox;
 
-        public ScoreCard(Theme t, string title) : base(t) { Title = title; Span = 4; }
+        public ScoreCard(Theme t, string title) : base(t) { Title = title; }
 
         /// <summary>A null percent leaves the ring an empty track.</summary>
         public void Set(double? newPercent, string newValue, string newUnit, Tone newTone, string newNote)
@@ -38,7 +38,6 @@ namespace LanmeLio.Kit
             valueBox = new Rectangle(left, y + (block - vh - uh) / 2, tw, vh);
             unitBox = new Rectangle(left, valueBox.Bottom, tw, uh);
             y += block;
-            if (string.IsNullOrEmpty(note)) return y;
             noteBox = new Rectangle(Pad, y + T.S(14), inner, Ui.WrappedHeight(note, T.Small, inner));
             return noteBox.Bottom;
         }
@@ -58,7 +57,7 @@ namespace LanmeLio.Kit
                     g.DrawArc(p, arc, -90, (float)(share * 360));
             Ui.TextFit(g, value, T.Big, Palette.Ink(tone), valueBox.X, valueBox.Y, valueBox.Width);
             Ui.Wrapped(g, unit, T.Body, Palette.Muted, unitBox);
-            if (!string.IsNullOrEmpty(note)) Ui.Wrapped(g, note, T.Small, Palette.Muted, noteBox);
+            Ui.Wrapped(g, note, T.Small, Palette.Muted, noteBox);
         }
     }
 }

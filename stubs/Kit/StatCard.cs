@@ -55,7 +55,6 @@ namespace LanmeLio.Kit
                 barBox = new Rectangle(Pad, y + T.S(10), inner, T.S(8));
                 y = barBox.Bottom;
             }
-            if (string.IsNullOrEmpty(note)) return y;
             noteBox = new Rectangle(Pad, y + T.S(10), inner, Ui.WrappedHeight(note, T.Small, inner));
             return noteBox.Bottom;
         }
@@ -74,7 +73,7 @@ namespace LanmeLio.Kit
                 Ui.Fill(g, Palette.Track, barBox, r);
                 Ui.Fill(g, Palette.Of(tone), new RectangleF(barBox.X, barBox.Y, barBox.Width * share, barBox.Height), r);
             }
-            if (!string.IsNullOrEmpty(note)) Ui.Wrapped(g, note, T.Small, Palette.Muted, noteBox);
+            Ui.Wrapped(g, note, T.Small, Palette.Muted, noteBox);
         }
     }
 }

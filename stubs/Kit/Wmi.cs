@@ -24,7 +24,7 @@ namespace LanmeLio.Kit
     public static class Wmi
     {
         private static readonly Regex Wql = new Regex(
-            @"^\s*SELECT\s+(?<props>\*|\w+(\s*,\s*\w+)*)\s+FROM\s+(?<cls>\w+)(\s+WHERE\s+(?<key>\w+)\s*=\s*'(?<val>[^']*)')?\s*$",
+            @"^\s*SELECT\s+(?<props>\w+(\s*,\s*\w+)*)\s+FROM\s+(?<cls>\w+)(\s+WHERE\s+(?<key>\w+)\s*=\s*'(?<val>[^']*)')?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>The first row of a query in root\cimv2, or null.</summary>
@@ -42,8 +42,7 @@ namespace LanmeLio.Kit
         {
             var m = Wql.Match(wql);
             if (!m.Success) throw new ArgumentException("The WMI stand-in answers only SELECT props FROM Class [WHERE Prop='value']: " + wql, "wql");
-            var props = m.Groups["props"].Value == "*" ? null
-                : m.Groups["props"].Value.Split(',').Select(p => p.Trim()).ToArray();
+            var props = m.Groups["props"].Value.Split(',').Select(p => p.Trim()).ToArray();
             string cls = m.Groups["cls"].Value, key = m.Groups["key"].Success ? m.Groups["key"].Value : null;
 
             var rows = new List<IDictionary<string, object>>();
@@ -53,10 +52,7 @@ namespace LanmeLio.Kit
             {
                 if (key != null && !string.Equals(Attr(inst, key), m.Groups["val"].Value, StringComparison.OrdinalIgnoreCase)) continue;
                 var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                if (props == null)
-                    foreach (var a in inst.Attributes()) row[a.Name.LocalName] = a.Value;
-                else
-                    foreach (var p in props) row[p] = Attr(inst, p);
+                foreach (var p in props) row[p] = Attr(inst, p);
                 rows.Add(row);
             }
             return rows;
