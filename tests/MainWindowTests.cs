@@ -142,17 +142,29 @@ namespace LanmeLio.Cmos.Tests
         [Fact]
         public void PrivacyLinksAndTimeSettingsOpenOrSayWhyNot()
         {
-            // This machine has no program that opens addresses, so each link shows its address instead.
-            Run(Sample(), new string[0],
-                w => Dumped("Verdict:"),
-                w => Click(w, "Privacy"),
-                w => Dialog(w, "Privacy · " + AppInfo.ProductName),
-                w => Click(w, "Website"),
-                w => Dialog(w, AppInfo.ProductName),
-                w => Click(w, "Open the CMOS battery guide"),
-                w => Dialog(w, AppInfo.ProductName),
-                w => Click(w, "Date & time settings"),
-                w => Dialog(w, AppInfo.ProductName));
+            // An xdg-open first on PATH records the address each link hands it.
+            string bin = Path.Combine(host, "bin"), opened = Path.Combine(host, "opened.txt"), path = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
+            using (var chmod = System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, "xdg-open") + "\"")) chmod.WaitForExit();
+            Func<string, bool> got = url => File.Exists(opened) && File.ReadAllLines(opened).Contains(url);
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            try
+            {
+                Run(Sample(), new string[0],
+                    w => Dumped("Verdict:"),
+                    w => Click(w, "Privacy"),
+                    w => Dialog(w, "Privacy · " + AppInfo.ProductName),
+                    w => Click(w, "Website"),
+                    w => got("https://lanmelio.com/apps/cmos-battery-checker"),
+                    w => Click(w, "Open the CMOS battery guide"),
+                    w => got("https://lanmelio.com/guide?topic=cmos-battery"),
+                    w => Click(w, "All apps"),
+                    w => got("https://lanmelio.com/apps"),
+                    w => Click(w, "Date & time settings"),
+                    w => Dialog(w, AppInfo.ProductName));
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
 
         [Fact]

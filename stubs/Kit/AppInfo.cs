@@ -54,16 +54,24 @@ namespace LanmeLio.Kit
         /// <summary>Opens url in the browser; where that fails, a message box shows the address.</summary>
         public static void Open(IWin32Window owner, string url)
         {
+            if (Start(new ProcessStartInfo(url) { UseShellExecute = true })) return;
+            // Mono on Linux fails the shell start of an address even where xdg-open exists, so it is started directly.
+            if (Environment.OSVersion.Platform == PlatformID.Unix && Start(new ProcessStartInfo("xdg-open", url) { UseShellExecute = false })) return;
+            MessageBox.Show(owner, "Could not open the browser. The address is:\n\n" + url, AppInfo.ProductName,
+                            MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        private static bool Start(ProcessStartInfo info)
+        {
             try
             {
-                using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { }
-                return;
+                using (Process.Start(info)) { }
+                return true;
             }
             catch (Win32Exception) { }
             catch (InvalidOperationException) { }
             catch (FileNotFoundException) { }
-            MessageBox.Show(owner, "Could not open the browser. The address is:\n\n" + url, AppInfo.ProductName,
-                            MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return false;
         }
     }
 
