@@ -52,9 +52,9 @@ internal static class DemoData {
         Normal(r, 56, 10.0, -0.9);
 
         var corruptLocal = Local(todayLocal.AddDays(-48), 8, 6);
-        // The clock starts 22 minutes behind. The 1334 s correction (22 min 14 s) three minutes
-        // later puts it right.
-        var corrupt = Boot(r, corruptLocal.AddMinutes(-22), corruptLocal.AddHours(-10.2));
+        // The clock starts 22 min 14 s behind. The 1334 s correction three minutes later puts it
+        // right.
+        var corrupt = Boot(r, corruptLocal.AddSeconds(-1334), corruptLocal.AddHours(-10.2));
         Fix(r, corrupt, 1334, 3, "svchost.exe");
 
         Normal(r, 44, 12.0, -1.4);
@@ -98,8 +98,10 @@ internal static class DemoData {
         Normal(r, 1, 9.0, -0.4);
 
         // The latest sync is a 0.4 s step back, 2 h 13 min before now, with a time service event
-        // at the same instant. Both take the highest record numbers.
+        // at the same instant. Both take the highest record numbers, past the last power-on's
+        // correction.
         var syncUtc = r.NowUtc.AddHours(-2).AddMinutes(-13);
+        _record += 140;
         r.Corrections.Add(new Correction { Record = ++_record, OldUtc = syncUtc.AddSeconds(0.4),
             NewUtc = syncUtc, Reason = 1, Process = "svchost.exe", Source = "Kernel-General 1" });
         r.TimeService.Add(new TimeServiceEvent { Record = ++_record, TimeUtc = syncUtc,

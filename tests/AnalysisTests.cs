@@ -46,7 +46,8 @@ namespace LanmeLio.Cmos.Tests
         [Fact]
         public void DemoShowsALaptopWhoseClockResetThreeTimes()
         {
-            var a = Analysis.Assess(DemoData.Create());
+            var demo = DemoData.Create();
+            var a = Analysis.Assess(demo);
             Assert.Equal(Verdict.LikelyDead, a.Verdict);
             Assert.Equal(Confidence.High, a.Confidence);
             Assert.Equal(4, a.Resets);
@@ -57,6 +58,9 @@ namespace LanmeLio.Cmos.Tests
                                  SignKind.ClockStopped, SignKind.Passed, SignKind.ClockBehind, SignKind.Passed, SignKind.Passed },
                          a.Timeline.Select(e => e.Kind).ToArray());
             Assert.Equal(Strength.Weak, a.Timeline[7].Strength);
+            // Record numbers follow time, up to the latest sync.
+            var byRecord = demo.Corrections.OrderBy(c => c.Record).Select(c => c.NewUtc).ToList();
+            Assert.Equal(byRecord.OrderBy(t => t), byRecord);
         }
 
         [Fact]
