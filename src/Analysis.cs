@@ -28,7 +28,7 @@ namespace LanmeLio.Cmos
             var a = new Assessment();
             // A clock reading earlier than this floor counts as a reset to a default date.
             // Readings below it are also not trusted for off-durations or last-alive times.
-            var computed = Collector.PlausibleFloorUtc(r.Facts);
+            var floor = Collector.PlausibleFloorUtc(r.Facts);
             a.Age = EstimateAge(r);
             var nowLocal = r.NowUtc.ToLocalTime();
             // Clamped at zero so a log entry stamped in the future can't make the covered history
@@ -37,7 +37,7 @@ namespace LanmeLio.Cmos
 
             var evidence = new List<Evidence>();
             var offPassed = new List<KeyValuePair<double, Evidence>>();
-            var reencorded = new HashSet<PowerOn>();
+            var shownAsSign = new HashSet<PowerOn>();
             // Ordered by log record number, not by timestamp, because the timestamps come from the
             // clock under suspicion.
             var sorted = r.PowerOns.OrderBy(p => p.Record).ToList();
@@ -45,7 +45,7 @@ namespace LanmeLio.Cmos
             foreach (var po in sorted)
             {
                 double off;
-                var e = Judge(r, po, computed, out off);
+                var e = Judge(r, po, floor, out off);
                 // A power-on is a test only if it was marked as one and the PC was off for at
                 // least an hour.
                 if (po.Tests && off >= Hour) a.Tests++;
@@ -60,7 +60,7 @@ namespace LanmeLio.Cmos
                 // A sign marks its power-on so the unexpected shutdown before it is not reported
                 // again. A non-sign result on a test, such as a time-zone offset or a clock that
                 // ran ahead, still counts as passed.
-                if (e.IsSign) reencorded.Add(po); else if (po.Tests && off >= Hour) a.TestsPassed++;
+                if (e.IsSign) shownAsSign.Add(po); else if (po.Tests && off >= Hour) a.TestsPassed++;
                 evidence.Add(e);
             }
             // Only the four longest passed power-offs go into the timeline. All of them still
@@ -73,12 +73,12 @@ namespace LanmeLio.Cmos
                 // Pairs the shutdown with the highest-numbered non-sleep power-on whose record
                 // lies between 199 before and 5 after it.
                 var next = sorted.LastOrDefault(x => x.Record <= u.Record + 5 && u.Record - x.Record < 200 && x.Kind != PowerOnKind.Sleep);
-                if (next != null && reencorded.Contains(next)) continue;
-                evidence.Add(UnexpectedEvidence(u, next, computed));
+                if (next != null && shownAsSign.Contains(next)) continue;
+                evidence.Add(UnexpectedEvidence(u, next, floor));
             }
 
             // clock jumps during the session
-            var usedTs = new HashSet<TimeServiceEvent>(sorted.SelectMany(p2 => p2.TimeService));
+            var usedTs = new HashSet<TimeServiceEvent>(sorted.SelectMany(p => p.TimeService));
             foreach (var t in r.TimeService.Where(x => (x.Id == 34 || x.Id == 33 || x.Id == 52) && !usedTs.Contains(x) && x.Seconds.HasValue))
             {
                 var abs = Math.Abs(t.Seconds.Value);
@@ -282,7 +282,7 @@ namespace LanmeLio.Cmos
                 e.Strength = Strength.Context;
                 e.Good = true;
                 e.Title = "Off for " + Span(offSeconds) + ": the clock kept time";
-                e.What = "Off from " + When(p.BeforeUtc.Value.ToLocalTime()) + " to " + When(actual.ToLocalTime()) + (wake.Length > 0 ? wake : "")
+                e.What = "Off from " + When(p.BeforeUtc.Value.ToLocalTime()) + " to " + When(actual.ToLocalTime()) + wake
                     + (corrected ? "; Windows corrected it by only " + Signed(err) + "." : "; no correction was needed.");
                 e.Why = r.Facts.Laptop
                     ? "The clock ran correctly through the power-off (on the coin cell, or on the main battery if it still had charge)."
