@@ -328,11 +328,9 @@ namespace LanmeLio.Cmos
                             }
                             catch (EventLogException) { continue; }
                             if (t == null) continue;
-                            // The lambdas capture this copy and run only inside Feed, before the
-                            // using block disposes the record; a callback kept for later would
-                            // read a disposed record.
-                            var rec0 = rec;
-                            Feed(r, s, provider, id, record, t.Value.ToUniversalTime(), () => Data(rec0), () => LastAlive(rec0));
+                            // The lambdas run only inside Feed, before the using block disposes
+                            // the record; a callback kept for later would read a disposed record.
+                            Feed(r, s, provider, id, record, t.Value.ToUniversalTime(), () => Data(rec), () => LastAlive(rec));
                         }
                     }
                     // LogReadable is set only when the reader finished without throwing.
@@ -398,21 +396,21 @@ namespace LanmeLio.Cmos
 
             if (provider == KernelGeneral && (id == 1 || id == 12))
             {
-                var d1 = data();
-                if (d1 != null && id == 12)
+                var d = data();
+                if (d != null && id == 12)
                 {
                     // ID 12 marks the start of the operating system; its
                     // StartTime holds the boot time.
                     r.PowerOns.Add(new PowerOn { Record = record, Kind = PowerOnKind.ColdBoot,
-                        RtcUtc = Utc(Get(d1, "StartTime")) ?? tc, BeforeUtc = s.SessionMax });
+                        RtcUtc = Utc(Get(d, "StartTime")) ?? tc, BeforeUtc = s.SessionMax });
                     // A StartTime that cannot be parsed falls back on the record time.
                     newSession = true;
                 }
-                else if (d1 != null)
+                else if (d != null)
                 {
-                    var newUtc = Utc(Get(d1, "NewTime"));
-                    var oldUtc = Utc(Get(d1, "OldTime"));
-                    var reason = Int(Get(d1, "Reason"));
+                    var newUtc = Utc(Get(d, "NewTime"));
+                    var oldUtc = Utc(Get(d, "OldTime"));
+                    var reason = Int(Get(d, "Reason"));
                     // Reason 2: the system time was taken from the real-time
                     // clock at boot. Reason 3: a time zone change, which is no
                     // correction.
@@ -430,14 +428,14 @@ namespace LanmeLio.Cmos
                         else if (reason != 3 && Math.Abs((newUtc.Value - oldUtc.Value).TotalSeconds) >= 1)
                             r.Corrections.Add(new Correction { Record = record,
                                 OldUtc = oldUtc.Value, NewUtc = newUtc.Value, Reason = reason,
-                                Process = FileName(Get(d1, "ProcessName")), Source = "Kernel-General 1" });
+                                Process = FileName(Get(d, "ProcessName")), Source = "Kernel-General 1" });
                     }
                 }
             }
             else if (provider == KernelBoot && id == 27)
             {
-                var d2 = data();
-                var bt = d2 != null ? Int(Get(d2, "BootType")) : null;
+                var d = data();
+                var bt = d != null ? Int(Get(d, "BootType")) : null;
                 var p = r.PowerOns.Count > 0 ? r.PowerOns[r.PowerOns.Count - 1] : null;
                 // The BootType attaches only to the newest power-on, only within 120 records, and
                 // only once.
@@ -452,9 +450,9 @@ namespace LanmeLio.Cmos
             {
                 if (id == 42)
                 {
-                    var d41 = data();
+                    var d = data();
                     // Remembered for the next reason-2 boot that follows.
-                    if (d41 != null) { s.Kp42Target = Int(Get(d41, "TargetState")); s.Kp42Record = record; }
+                    if (d != null) { s.Kp42Target = Int(Get(d, "TargetState")); s.Kp42Record = record; }
                 }
                 else AddUnexpected(r, record, tc, null, kp41: true);
             }
@@ -609,17 +607,17 @@ namespace LanmeLio.Cmos
                         {
                             var d = Data(rec);
                             if (d == null) continue;
-                            var prev = Utc(Get(d, "NewTime"));
-                            var now = Utc(Get(d, "OldTime"));
-                            if (!prev.HasValue || !now.HasValue) continue;
+                            var newUtc = Utc(Get(d, "NewTime"));
+                            var oldUtc = Utc(Get(d, "OldTime"));
+                            if (!newUtc.HasValue || !oldUtc.HasValue) continue;
                             // Record -1 marks an Operational-log correction; Associate and
                             // FindLastSync tell the two sources apart by the sign.
-                            var ty = new Correction { Record = -1, OldUtc = now.Value, NewUtc = prev.Value,
+                            var correction = new Correction { Record = -1, OldUtc = oldUtc.Value, NewUtc = newUtc.Value,
                                 Source = "Time-Service 261", Process = "w32time" };
                             long tick;
                             if (long.TryParse(Get(d, "TickCount") ?? "", NumberStyles.Integer,
-                                    CultureInfo.InvariantCulture, out tick)) ty.TickMs = tick;
-                            r.Corrections.Add(ty);
+                                    CultureInfo.InvariantCulture, out tick)) correction.TickMs = tick;
+                            r.Corrections.Add(correction);
                         }
                     }
                 }
@@ -635,15 +633,15 @@ namespace LanmeLio.Cmos
 
         public static void Associate(ScanResult r)
         {
-            var plans = r.PowerOns.OrderBy(p => p.Record).ToList();
-            var ty = r.Corrections.Where(c => c.Record >= 0).OrderBy(c => c.Record).ToList();
+            var powerOns = r.PowerOns.OrderBy(p => p.Record).ToList();
+            var systemCorrections = r.Corrections.Where(c => c.Record >= 0).OrderBy(c => c.Record).ToList();
 
-            foreach (var cr in ty)
+            foreach (var cr in systemCorrections)
             {
                 PowerOn p = null;
-                for (int i = plans.Count - 1; i >= 0; i--)
+                for (int i = powerOns.Count - 1; i >= 0; i--)
                 {
-                    var cp = plans[i];
+                    var cp = powerOns[i];
                     if (cp.Record < cr.Record) { p = cp; break; }
                 }
                 if (p != null)
@@ -662,11 +660,11 @@ namespace LanmeLio.Cmos
             {
                 // An Operational entry is skipped as a duplicate when a System-log correction has
                 // a NewUtc and a delta both within 3 seconds of its own.
-                if (ty.Any(s => Math.Abs((s.NewUtc - cr.NewUtc).TotalSeconds) < 3 && Math.Abs(s.Delta - cr.Delta) < 3)) continue;
+                if (systemCorrections.Any(s => Math.Abs((s.NewUtc - cr.NewUtc).TotalSeconds) < 3 && Math.Abs(s.Delta - cr.Delta) < 3)) continue;
                 PowerOn p = null;
-                for (int i = plans.Count - 1; i >= 0; i--)
+                for (int i = powerOns.Count - 1; i >= 0; i--)
                 {
-                    var cp = plans[i];
+                    var cp = powerOns[i];
                     // Matches by time, not by record. It takes the newest power-on whose RTC time
                     // is at most one minute after OldUtc and no more than 24 hours before it.
                     if (cp.RtcUtc <= cr.OldUtc.AddMinutes(1) && (cr.OldUtc - cp.RtcUtc).TotalHours <= 24) { p = cp; break; }
@@ -678,9 +676,9 @@ namespace LanmeLio.Cmos
 
             foreach (var ts in r.TimeService.Where(x => x.Id == 33 || x.Id == 34 || x.Id == 52))
             {
-                for (int i = plans.Count - 1; i >= 0; i--)
+                for (int i = powerOns.Count - 1; i >= 0; i--)
                 {
-                    var cp = plans[i];
+                    var cp = powerOns[i];
                     // Only the nearest earlier power-on is tried; the loop breaks whether or not
                     // the time window fits.
                     if (cp.Record >= ts.Record) continue;
@@ -692,9 +690,9 @@ namespace LanmeLio.Cmos
 
             foreach (var u in r.Unexpected)
             {
-                for (int i = plans.Count - 1; i >= 0; i--)
+                for (int i = powerOns.Count - 1; i >= 0; i--)
                 {
-                    var cp = plans[i];
+                    var cp = powerOns[i];
                     // An unexpected shutdown is reported during the next boot,
                     // so it belongs to the latest power-on just before it.
                     if (cp.Record <= u.Record + 5 && u.Record - cp.Record < 200 && cp.Kind != PowerOnKind.Sleep)
@@ -709,7 +707,7 @@ namespace LanmeLio.Cmos
             foreach (var b in r.BackSteps)
             {
                 PowerOn p = null; long best = long.MaxValue;
-                foreach (var cp in plans)
+                foreach (var cp in powerOns)
                 {
                     var d = Math.Abs(cp.Record - b.Record);
                     // Picks the power-on nearest in record number, below 150. On a tie the earlier
@@ -734,18 +732,18 @@ namespace LanmeLio.Cmos
             {
                 // Counts only corrections made by the time service: Operational entries, or those
                 // logged by svchost.exe or w32time.
-                bool message = cr.Record < 0
+                bool byTimeService = cr.Record < 0
                     || string.Equals(cr.Process, "svchost.exe", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(cr.Process, "w32time", StringComparison.OrdinalIgnoreCase);
-                if (message && (!best.HasValue || cr.NewUtc > best.Value))
+                if (byTimeService && (!best.HasValue || cr.NewUtc > best.Value))
                 {
                     best = cr.NewUtc; bestDelta = cr.Delta; src = null;
                 }
             }
 
-            foreach (var ns in r.TimeService.Where(x => x.Id == 35 || x.Id == 37))
-                if (!best.HasValue || ns.TimeUtc > best.Value)
-                { best = ns.TimeUtc; bestDelta = null; }
+            foreach (var ts in r.TimeService.Where(x => x.Id == 35 || x.Id == 37))
+                if (!best.HasValue || ts.TimeUtc > best.Value)
+                { best = ts.TimeUtc; bestDelta = null; }
 
             if (best.HasValue)
             {
