@@ -289,12 +289,12 @@ namespace LanmeLio.Cmos {
             statCuts.Fraction = null;
             ClockState cl = r.Clock;
             if (cl.LastSyncUtc != null) {
-                // The value is in seconds, despite the name. A negative value means the last sync
-                // is later than the clock now. Up to 300 s (5 min) behind is tolerated. More than
-                // 14 × 86,400 s (14 days) since the last sync counts as stale.
-                double days = (r.NowUtc - cl.LastSyncUtc.Value).TotalSeconds;
-                statSync.Set(days < 0 ? "ahead" : Ago(days), null, (cl.LastSyncDelta == null ? "synced" : "step " + Analysis.Signed(cl.LastSyncDelta.Value)) + (string.IsNullOrEmpty(cl.LastSyncSource) ? "" : " · " + cl.LastSyncSource),
-                    days < -300 ? Tone.Bad : days > 14 * 86400 ? Tone.Warn : Tone.Good);
+                // A negative value means the last sync is later than the clock now. Up to 300 s
+                // (5 min) behind is tolerated. More than 14 days since the last sync counts as
+                // stale.
+                double seconds = (r.NowUtc - cl.LastSyncUtc.Value).TotalSeconds;
+                statSync.Set(seconds < 0 ? "ahead" : Ago(seconds), null, (cl.LastSyncDelta == null ? "synced" : "step " + Analysis.Signed(cl.LastSyncDelta.Value)) + (string.IsNullOrEmpty(cl.LastSyncSource) ? "" : " · " + cl.LastSyncSource),
+                    seconds < -300 ? Tone.Bad : seconds > 14 * Analysis.Day ? Tone.Warn : Tone.Good);
             } else {
                 // AutoTime is a nullable bool. Only an explicit false means the setting is off.
                 // Null means Windows didn't report it.
@@ -405,15 +405,15 @@ namespace LanmeLio.Cmos {
             zone.PlainValue = true;
             items.Add(zone);
             if (c.LastSyncUtc != null) {
-                double days = (r.NowUtc - c.LastSyncUtc.Value).TotalSeconds;
+                double seconds = (r.NowUtc - c.LastSyncUtc.Value).TotalSeconds;
                 string s = Analysis.When(c.LastSyncUtc.Value.ToLocalTime()) + (c.LastSyncDelta == null ? "" : ", step " + Analysis.Signed(c.LastSyncDelta.Value)) + (string.IsNullOrEmpty(c.LastSyncSource) ? "" : ", " + c.LastSyncSource) + ". ";
                 Item sync;
-                if (days < -300) { sync = new Item(Tone.Bad, "Last time sync", s + "The clock is now earlier than that: it was reset since the last sync."); }
-                else if (days > 14 * 86400) { sync = new Item(Tone.Warn, "Last time sync", s + "No sync for " + Analysis.Days(days / 86400) + ": the clock could drift or stay wrong after a reset."); }
+                if (seconds < -300) { sync = new Item(Tone.Bad, "Last time sync", s + "The clock is now earlier than that: it was reset since the last sync."); }
+                else if (seconds > 14 * Analysis.Day) { sync = new Item(Tone.Warn, "Last time sync", s + "No sync for " + Analysis.Days(seconds / Analysis.Day) + ": the clock could drift or stay wrong after a reset."); }
                 else { sync = new Item(Tone.Good, "Last time sync", s + "The clock now is consistent with it."); }
                 // Values between -300 and 0 are clamped to 0, so a clock slightly behind the last
                 // sync reads "just now" instead of a negative age.
-                sync.Value = days < -300 ? "behind" : Ago(Math.Max(0, days));
+                sync.Value = seconds < -300 ? "behind" : Ago(Math.Max(0, seconds));
                 sync.Glyph = "\uE73E";
                 sync.PlainValue = true;
                 items.Add(sync);
@@ -445,10 +445,10 @@ namespace LanmeLio.Cmos {
             SystemFacts f = r.Facts;
             AgeEstimate ae = a.Age;
             List<Item> items = new List<Item>();
-            Item eb = new Item(Analysis.AgeTone(ae), ae.Known ? "About " + ae.Range + " years old" : "Age unknown", "A coin cell is normally as old as the motherboard, unless it was replaced. Typical life is 3–10 years, depending on how long the PC spends without power.");
-            eb.Glyph = "\uE823";
-            eb.Value = Analysis.Stage(ae);
-            items.Add(eb);
+            Item estimate = new Item(Analysis.AgeTone(ae), ae.Known ? "About " + ae.Range + " years old" : "Age unknown", "A coin cell is normally as old as the motherboard, unless it was replaced. Typical life is 3–10 years, depending on how long the PC spends without power.");
+            estimate.Glyph = "\uE823";
+            estimate.Value = Analysis.Stage(ae);
+            items.Add(estimate);
             Item bios = new Item(Tone.Neutral, "BIOS release date", (f.BiosVendor != null ? f.BiosVendor + " " : "BIOS ") + (f.BiosVersion ?? "") + ". A board ships with a BIOS released up to about a year earlier. If the BIOS was updated, the board is older than this date.");
             bios.Glyph = "\uE9D2";
             bios.Value = f.BiosDate != null ? f.BiosDate.Value.ToString("MMM yyyy", C) : "unknown";
@@ -569,9 +569,9 @@ namespace LanmeLio.Cmos {
         /// </summary>
         private static string Ago(double seconds) {
             if (seconds < 90) { return "just now"; }
-            if (seconds < 3600) { double mins = Math.Round(seconds / 60); return mins.ToString("0", C) + " min ago"; }
-            if (seconds < 2 * 86400) { double hours = Math.Round(seconds / 3600); return hours.ToString("0", C) + " h ago"; }
-            return Math.Round(seconds / 86400).ToString("0", C) + " days ago";
+            if (seconds < Analysis.Hour) { double mins = Math.Round(seconds / Analysis.Minute); return mins.ToString("0", C) + " min ago"; }
+            if (seconds < 2 * Analysis.Day) { double hours = Math.Round(seconds / Analysis.Hour); return hours.ToString("0", C) + " h ago"; }
+            return Math.Round(seconds / Analysis.Day).ToString("0", C) + " days ago";
         }
     }
 }
